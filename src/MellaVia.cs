@@ -395,10 +395,10 @@ namespace Lorvator.WizTeach.MultiInput
         static uint tbZClickTreshold = 55;
 
         /// <summary>
-        /// Static, so stylus state, including PrvFlashMsg and ZMouseDown, is shared by all
-        /// instances and survives DisableMultiPoint.
+        /// Belongs to this instance, like the pen numbers in InputDeviceListMap; stylus state,
+        /// including PrvFlashMsg and ZMouseDown, survives DisableMultiPoint.
         /// </summary>
-        static Dictionary<int, TeamBoardEventData> teamboardStyluses = new Dictionary<int, TeamBoardEventData>(2);
+        Dictionary<int, TeamBoardEventData> teamboardStyluses = new Dictionary<int, TeamBoardEventData>(2);
 
         void teamboard_TBMove(object sender, TeamBoard.TBTouchEventArgs e)
         {
@@ -517,15 +517,15 @@ namespace Lorvator.WizTeach.MultiInput
             ushort wizTeachEvent = 0;
             if (penSyncEvent.Type == PenSyncEventType.PEN_DOWN)
             {
-                wizTeachEvent = 0;
+                wizTeachEvent = 1;
             }
             else if (penSyncEvent.Type == PenSyncEventType.PEN_UP)
             {
-                wizTeachEvent = 1;
+                wizTeachEvent = 2;
             }
             else if (penSyncEvent.Type == PenSyncEventType.PEN_MOVE)
             {
-                wizTeachEvent = 2;
+                wizTeachEvent = 0;
             }
 
             InputEventArgs inputEventArgs = new InputEventArgs();
