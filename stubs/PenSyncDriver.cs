@@ -35,7 +35,7 @@ namespace Stubs
         /// </summary>
         public static void Report(uint penId, int type, int x, int y, int force)
         {
-            User32.SendMessage(window, message, new IntPtr(penId | (uint)type << 8 | (uint)force << 16), new IntPtr(x | y << 16));
+            User32.SendMessage(window, message, new IntPtr((int)(penId | (uint)type << 8 | (uint)force << 16)), new IntPtr(x | y << 16));
         } // Report //
     } // PenSyncDriver //
 }
