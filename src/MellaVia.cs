@@ -173,12 +173,16 @@ namespace Lorvator.WizTeach.MultiInput
         #region Private Member Functions
 
         /// <summary>
-        /// The one-shot timer is disposed first so it cannot tick a second time.
+        /// The one-shot timer is disposed first so it cannot tick a second time. After Dispose,
+        /// which has disabled already, the tick does nothing more.
         /// </summary>
         private void disableMultiPoint_Tick(object sender, EventArgs e)
         {
             (sender as System.Windows.Forms.Timer).Dispose();
-            DisableMultiPoint();
+            if (!disposed)
+            {
+                DisableMultiPoint();
+            } // if
         }//disableMultiPoint_Tick
 
         /// <summary>
@@ -544,8 +548,8 @@ namespace Lorvator.WizTeach.MultiInput
         bool disposed = false;
 
         /// <summary>
-        /// Runs once; later calls do nothing. Closing the form ends message forwarding to this
-        /// object.
+        /// Runs once; later calls do nothing. Input that is still enabled is disabled first, then
+        /// closing the form ends message forwarding to this object.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -554,6 +558,10 @@ namespace Lorvator.WizTeach.MultiInput
                 if (disposing)
                 {
                     // Cleanup managed resources here.
+                    if (multiPointForm.MultipointEnabled)
+                    {
+                        DisableMultiPoint();
+                    } // if
                     multiPointForm.Close();
                 }
                 disposed = true;

@@ -58,6 +58,18 @@ namespace Tests
             return new Point(int.Parse(position[0]) - 10, int.Parse(position[1]) - 5);
         }
 
+        /// <summary>
+        /// Runs the message loop past the one-second timer that Suspend starts.
+        /// </summary>
+        void WaitForSuspendTimer()
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < 1500)
+            {
+                Application.DoEvents();
+            }
+        }
+
         #region Multipoint mice
 
         [Fact]
@@ -79,9 +91,18 @@ namespace Tests
             Assert.Equal(new Point(ax, ay), Cursor.Position);
             Assert.Equal(2, mellaVia.NumberOfDetectedMouseDevices());
 
+            mellaVia.Suspend();
             mellaVia.Dispose();
             Mice.Move(mouseA, 1, 1);
             Assert.Equal(4, events.Count);
+
+            // A MellaVia started after it keeps its mice when the earlier Suspend's timer ticks.
+            mellaVia = new MellaVia();
+            Listen(mellaVia);
+            Start(mellaVia);
+            WaitForSuspendTimer();
+            Mice.Move(mouseA, 1, 1);
+            Assert.Equal(5, events.Count);
         }
 
         [Fact]
@@ -146,8 +167,12 @@ namespace Tests
                 Scaled("MouseUp", 0, 20000, 32768, 80),
                 Scaled("MouseDown", 1, 40000, 1000, 90) }, events);
 
-            // A later MellaVia numbers the styluses that an earlier one saw anew.
+            // Dispose releases the board, so a report after it reaches nothing.
             mellaVia.Dispose();
+            TeamBoardDriver.Report(1, 0, 40000, 1000, 1000);
+            Assert.Equal(4, events.Count);
+
+            // A later MellaVia numbers the styluses that an earlier one saw anew.
             events.Clear();
             mellaVia = new MellaVia();
             Listen(mellaVia);
@@ -238,11 +263,7 @@ namespace Tests
             PenSyncDriver.Report(1, (int)PenSyncEventType.PEN_MOVE, 1, 1, 1);
             Assert.Equal(2, events.Count);
 
-            Stopwatch clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < 1500)
-            {
-                Application.DoEvents();
-            }
+            WaitForSuspendTimer();
             TeamBoardDriver.Report(0, 0, 100, 100, 900);
             Mice.Move(mouseA, 0, 0);
             PenSyncDriver.Report(1, (int)PenSyncEventType.PEN_MOVE, 1, 1, 1);
