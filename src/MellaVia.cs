@@ -396,7 +396,7 @@ namespace Lorvator.WizTeach.MultiInput
         //  Multipoint SDK fields for tweaking mouse down and up sensitivity. 
         //  We map these as our z data (0-100) on mouse up only. More precise 
         //  on mouse down.
-        static uint tbZClickTreshold = 55;
+        static uint tbZMouseUpThreshold = 55;
 
         /// <summary>
         /// Belongs to this instance, like the pen numbers in InputDeviceListMap; stylus state,
@@ -457,11 +457,11 @@ namespace Lorvator.WizTeach.MultiInput
             else if (tbEventData.ZMouseDown
                      && (e.State == 0x02
                          || ((System.DateTime.Now - tbEventData.MouseDownTime).TotalMilliseconds < 300
-                             && wizTeachZ < tbZClickTreshold)))
+                             && wizTeachZ < tbZMouseUpThreshold)))
             {
                 mouseEventDownUpState = 2;  // mouse button up
                 tbEventData.ZMouseDown = false;
-                tbEventData.TBZMouseUpThreshold = tbZClickTreshold;
+                tbEventData.TBZMouseUpThreshold = tbZMouseUpThreshold;
             }
 
             // Length = 0 clears the reused builder. The text is "id,state,x,y,z", for example
