@@ -147,12 +147,12 @@ namespace Lorvator.WizTeach.MultiInput
             // finish point from getting made while touching down.
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             // Disabling is delayed one second on a UI timer. Until the tick,
-            // startedMutipointDisable makes TeamBoard events be ignored, while multipoint and
+            // startedMultipointDisable makes TeamBoard events be ignored, while multipoint and
             // PenSync events still flow. Each call starts its own timer.
             timer.Interval = 1000;
             timer.Tick += new EventHandler(disableMultiPoint_Tick);
             timer.Start();
-            startedMutipointDisable = true;
+            startedMultipointDisable = true;
             Trace.WriteLine("Started disable multipoint timer");
 
         }//Suspend
@@ -267,7 +267,7 @@ namespace Lorvator.WizTeach.MultiInput
             }
             // Reset even when disabling threw, so TeamBoard events are accepted again after a
             // later Start.
-            startedMutipointDisable = false;
+            startedMultipointDisable = false;
         }//DisableMultiPoint
 
         #endregion  //  Private Member Functions
@@ -407,7 +407,7 @@ namespace Lorvator.WizTeach.MultiInput
         void teamboard_TBMove(object sender, TeamBoard.TBTouchEventArgs e)
         {
             // to make sure we aren't adding extra data into the collection
-            if (startedMutipointDisable)
+            if (startedMultipointDisable)
             {
                 return;
             }
@@ -594,7 +594,7 @@ namespace Lorvator.WizTeach.MultiInput
         int teamBoardZRange;
         PenSync penSync;
         int numberOfDevices;
-        bool startedMutipointDisable;
+        bool startedMultipointDisable;
         /// <summary>
         /// Starts at 0, so the first device seen after construction is pen 0.
         /// </summary>
