@@ -442,8 +442,6 @@ namespace Lorvator.WizTeach.MultiInput
             uint penNumber = teamboardInputDeviceListMap[(uint)e.Id];
             
             //	Process mouse down and mouse up for the message
-            bool modeTBZMouseDown = tbEventData.ZMouseDown;
-
             // While down, a release happens on driver state 0x02, or within 300 ms of the press
             // when z drops below 55. After 300 ms only state 0x02 releases. Otherwise the state
             // stays 0, which is a move.
