@@ -90,7 +90,7 @@ namespace Lorvator.WizTeach.MultiInput
         {
             multiPointForm = new MultiPointForm(this);
 
-            // Need to call s.CreateControl. We don't need the Handle just the side effects.
+            // Need to call multiPointForm.CreateControl. We don't need the Handle just the side effects.
             multiPointForm.CreateControl();
 
             // Constructor defaults to primary display. If multipoint prewrite is operated
